@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using DataAccess;
 
 namespace Example
@@ -17,6 +18,8 @@ namespace Example
 				Console.WriteLine(row["Id"] + " " + row["Name"]);
 			}
 			Console.WriteLine("Count: " + db.RunSQLReturnRecordCount("SELECT COUNT(*) FROM People"));
+			db.RunActionQuery("CREATE PROCEDURE AddPerson @Name NVARCHAR(50), @Id INT OUTPUT AS INSERT INTO People (Name) VALUES (@Name); SET @Id = last_insert_rowid()");
+			Console.WriteLine("AddPerson @Id: " + db.RunSPReturnValue("AddPerson", "@Id", new SqlParameter("@Name", "Linus")));
 		}
 	}
 }

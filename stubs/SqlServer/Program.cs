@@ -7,6 +7,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Data.Sqlite;
 
@@ -42,6 +43,7 @@ namespace SqlServer
 			using NetworkStream stream = client.GetStream();
 			using SqliteConnection db = new SqliteConnection("Data Source=" + strFile);
 			db.Open();
+			new SqliteCommand("CREATE TABLE IF NOT EXISTS _procedures (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)", db).ExecuteNonQuery();
 			byte[] data;
 			while ((data = ReadMessage(stream, out byte type)) != null)
 			{
@@ -68,24 +70,111 @@ namespace SqlServer
 				else
 				{
 					r.ReadBytes(r.ReadInt32() - 4);
-					Batch(w, db, Encoding.Unicode.GetString(r.ReadBytes(data.Length)));
+					Batch(w, db, type, r);
 				}
 				SendMessage(stream, ms.ToArray());
 			}
 		}
 
-		static void Batch(BinaryWriter w, SqliteConnection db, string strSQL)
+		// Runs a SQL batch (type 0x01) or a stored procedure call (RPC, type 0x03).
+		static void Batch(BinaryWriter w, SqliteConnection db, byte type, BinaryReader r)
 		{
+			byte doneToken = type == 0x03 ? (byte)0xFE : (byte)0xFD;
 			try
 			{
-				SqliteCommand cmd = new SqliteCommand(strSQL, db);
-				Execute(w, cmd, 0xFD);
-				Done(w, 0xFD, 0, 0);
+				SqliteCommand cmd = db.CreateCommand();
+				if (type == 0x03)
+				{
+					Procedure(w, cmd, r);
+				}
+				else
+				{
+					cmd.CommandText = Encoding.Unicode.GetString(r.ReadBytes((int)r.BaseStream.Length));
+					Match m = Regex.Match(cmd.CommandText, @"^\s*CREATE\s+PROCEDURE\s+([\w.]+).*?\bAS\b(.*)$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+					if (m.Success)
+					{
+						cmd.CommandText = "INSERT OR REPLACE INTO _procedures VALUES (@name, @body)";
+						cmd.Parameters.AddWithValue("@name", m.Groups[1].Value);
+						cmd.Parameters.AddWithValue("@body", m.Groups[2].Value);
+					}
+					Execute(w, cmd, doneToken);
+				}
+				Done(w, doneToken, 0, 0);
 			}
-			catch (SqliteException e)
+			catch (Exception e)
 			{
-				Error(w, e.SqliteErrorCode, e.Message);
-				Done(w, 0xFD, 0x02, 0);
+				Error(w, e is SqliteException ? ((SqliteException)e).SqliteErrorCode : 50000, e.Message);
+				Done(w, doneToken, 0x02, 0);
+			}
+		}
+
+		// Reads the RPC's name and parameters, runs the stored body's statements with them and
+		// sends each output parameter back as RETURNVALUE.
+		static void Procedure(BinaryWriter w, SqliteCommand cmd, BinaryReader r)
+		{
+			string strName = Encoding.Unicode.GetString(r.ReadBytes(r.ReadUInt16() * 2));
+			r.ReadUInt16();
+			List<int> types = new List<int>();
+			List<bool> outputs = new List<bool>();
+			while (r.BaseStream.Position < r.BaseStream.Length)
+			{
+				string strParameter = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
+				outputs.Add((r.ReadByte() & 0x01) != 0);
+				byte type = r.ReadByte();
+				object v;
+				if (type == 0x26)
+				{
+					types.Add(0x2600 | r.ReadByte());
+					int length = r.ReadByte();
+					v = length == 0 ? DBNull.Value : (object)(length == 8 ? r.ReadInt64() : length == 4 ? r.ReadInt32() : length == 2 ? r.ReadInt16() : r.ReadByte());
+				}
+				else if (type == 0xE7)
+				{
+					types.Add(0xE7);
+					r.ReadBytes(7);
+					int length = r.ReadUInt16();
+					v = length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(r.ReadBytes(length));
+				}
+				else
+				{
+					throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported.");
+				}
+				cmd.Parameters.AddWithValue(strParameter, v);
+			}
+			SqliteCommand tempFind = cmd.Connection.CreateCommand();
+			tempFind.CommandText = "SELECT body FROM _procedures WHERE name = @name";
+			tempFind.Parameters.AddWithValue("@name", strName);
+			string strBody = (string)tempFind.ExecuteScalar();
+			if (strBody == null)
+			{
+				throw new SqliteException("Could not find stored procedure '" + strName + "'.", 2812);
+			}
+			foreach (string strStatement in strBody.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+			{
+				Match m = Regex.Match(strStatement, @"^SET\s+(@\w+)\s*=(.*)$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+				cmd.CommandText = m.Success ? "SELECT " + m.Groups[2].Value : strStatement;
+				if (m.Success)
+				{
+					cmd.Parameters[m.Groups[1].Value].Value = cmd.ExecuteScalar() ?? DBNull.Value;
+				}
+				else
+				{
+					Execute(w, cmd, 0xFF);
+				}
+			}
+			for (int i = 0; i < types.Count; i++)
+			{
+				if (outputs[i])
+				{
+					w.Write((byte)0xAC);
+					w.Write((ushort)i);
+					BVarchar(w, cmd.Parameters[i].ParameterName);
+					w.Write((byte)1);
+					w.Write(0);
+					w.Write((ushort)1);
+					TypeInfo(w, types[i]);
+					Value(w, types[i], cmd.Parameters[i].Value);
+				}
 			}
 		}
 
@@ -182,17 +271,13 @@ namespace SqlServer
 			else
 			{
 				w.Write((byte)(type & 0xFF));
-				if (type == 0x2604)
+				if (type == 0x6D08)
 				{
-					w.Write(Convert.ToInt32(v));
-				}
-				else if (type == 0x2608)
-				{
-					w.Write(Convert.ToInt64(v));
+					w.Write(Convert.ToDouble(v));
 				}
 				else
 				{
-					w.Write(Convert.ToDouble(v));
+					w.Write(BitConverter.GetBytes(Convert.ToInt64(v)), 0, type & 0xFF);
 				}
 			}
 		}

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using DataAccess;
 using Xunit;
@@ -97,6 +98,67 @@ namespace DataAccess.Tests
 			Assert.Contains("no such table: Missing", e.Message);
 			db.ConnectionString = "Server=127.0.0.1,1;User Id=sa;Password=tests;Connect Timeout=3";
 			Assert.Throws<SqlException>(() => db.OpenConnection());
+		}
+
+		[Fact]
+		public void RunSPWithParametersChangesRows()
+		{
+			db.RunActionQuery("CREATE TABLE Stock (Name TEXT)");
+			db.RunActionQuery("CREATE PROCEDURE AddStock @Name NVARCHAR(20) AS INSERT INTO Stock VALUES (@Name)");
+			db.RunSP("addstock", new SqlParameter("@Name", "pen"));
+			Assert.Equal(1, db.RunSQLReturnRecordCount("SELECT COUNT(*) FROM Stock WHERE Name = 'pen'"));
+		}
+
+		[Fact]
+		public void RunSPReturnDataTableReturnsTheSelectedRows()
+		{
+			db.RunActionQuery("CREATE TABLE Fruit (Id INT, Name TEXT); INSERT INTO Fruit VALUES (1, 'apple'), (2, 'pear')");
+			db.RunActionQuery("CREATE PROCEDURE FruitById @Id INT AS SELECT Name FROM Fruit WHERE Id = @Id");
+			DataTable dt = db.RunSPReturnDataTable("FruitById", new SqlParameter("@Id", 2));
+			Assert.Equal("pear", Assert.Single(dt.Rows.Cast<DataRow>())["Name"]);
+		}
+
+		[Fact]
+		public void RunSPReturnDataSetNamesTheTable()
+		{
+			db.RunActionQuery("CREATE PROCEDURE Colours AS SELECT 'red' AS Colour");
+			DataSet ds = db.RunSPReturnDataSet("Colours", "Palette");
+			Assert.Equal("red", ds.Tables["Palette"].Rows[0]["Colour"]);
+		}
+
+		[Fact]
+		public void RunSPReturnDRReturnsTheRows()
+		{
+			db.RunActionQuery("CREATE PROCEDURE Numbers AS SELECT 1 AS N UNION ALL SELECT 2");
+			using SqlDataReader dr = db.RunSPReturnDR("Numbers");
+			Assert.True(dr.Read());
+			Assert.Equal(1, dr.GetInt32(0));
+			Assert.True(dr.Read());
+			Assert.Equal(2, dr.GetInt32(0));
+			Assert.False(dr.Read());
+		}
+
+		[Fact]
+		public void RunSPReturnIntegerReturnsTheScalar()
+		{
+			db.RunActionQuery("CREATE PROCEDURE Answer AS SELECT 6 * 7");
+			Assert.Equal(42, db.RunSPReturnInteger("Answer"));
+		}
+
+		[Fact]
+		public void RunSPReturnValueReturnsTheOutputParameter()
+		{
+			db.RunActionQuery("CREATE TABLE Orders (Id INTEGER PRIMARY KEY, Item TEXT); INSERT INTO Orders (Item) VALUES ('first')");
+			db.RunActionQuery("CREATE PROCEDURE AddOrder @Item NVARCHAR(20), @Id INT OUTPUT AS INSERT INTO Orders (Item) VALUES (@Item); SET @Id = last_insert_rowid()");
+			Assert.Equal(2, db.RunSPReturnValue("AddOrder", "@Id", new SqlParameter("@Item", "second")));
+		}
+
+		[Fact]
+		public void UnknownProcedureGivesEmptyDataSetOrSqlException()
+		{
+			Assert.Empty(db.RunSPReturnDataSet("NoSuchProcedure").Tables);
+			SqlException e = Assert.Throws<SqlException>(() => db.RunSP("NoSuchProcedure"));
+			Assert.Equal(2812, e.Number);
 		}
 	}
 }
