@@ -44,6 +44,7 @@ namespace SqlServer
 			using SqliteConnection db = new SqliteConnection("Data Source=" + strFile);
 			db.Open();
 			new SqliteCommand("CREATE TABLE IF NOT EXISTS _procedures (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)", db).ExecuteNonQuery();
+			SqliteTransaction tx = null;
 			byte[] data;
 			while ((data = ReadMessage(stream, out byte type)) != null)
 			{
@@ -70,10 +71,48 @@ namespace SqlServer
 				else
 				{
 					r.ReadBytes(r.ReadInt32() - 4);
-					Batch(w, db, type, r);
+					if (type == 0x0E)
+					{
+						tx = Transaction(w, db, tx, r.ReadUInt16());
+					}
+					else
+					{
+						Batch(w, db, type, r);
+					}
 				}
 				SendMessage(stream, ms.ToArray());
 			}
+		}
+
+		// Begins (5), commits (7) or rolls back (8) the client's transaction; SQLite commands made by
+		// CreateCommand run inside it until it ends. The client has one at a time, so its id is 1.
+		static SqliteTransaction Transaction(BinaryWriter w, SqliteConnection db, SqliteTransaction tx, int request)
+		{
+			w.Write((byte)0xE3);
+			w.Write((ushort)11);
+			if (request == 5)
+			{
+				tx = db.BeginTransaction();
+				w.Write(new byte[] { 8, 8 });
+				w.Write(1L);
+				w.Write((byte)0);
+			}
+			else
+			{
+				if (request == 7)
+				{
+					tx.Commit();
+				}
+				else
+				{
+					tx.Rollback();
+				}
+				w.Write(new byte[] { (byte)(request + 2), 0, 8 });
+				w.Write(1L);
+				tx = null;
+			}
+			Done(w, 0xFD, 0, 0);
+			return tx;
 		}
 
 		// Runs a SQL batch (type 0x01) or a stored procedure call (RPC, type 0x03).
@@ -258,15 +297,15 @@ namespace SqlServer
 
 		static void Value(BinaryWriter w, int type, object v)
 		{
-			if (type == 0xE7)
+			if (v is DBNull)
+			{
+				w.Write(type == 0xE7 ? new byte[] { 0xFF, 0xFF } : new byte[] { 0 });
+			}
+			else if (type == 0xE7)
 			{
 				byte[] bytes = Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
-				w.Write(v is DBNull ? (ushort)0xFFFF : (ushort)bytes.Length);
-				w.Write(v is DBNull ? new byte[0] : bytes);
-			}
-			else if (v is DBNull)
-			{
-				w.Write((byte)0);
+				w.Write((ushort)bytes.Length);
+				w.Write(bytes);
 			}
 			else
 			{

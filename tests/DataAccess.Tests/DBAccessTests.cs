@@ -160,5 +160,21 @@ namespace DataAccess.Tests
 			SqlException e = Assert.Throws<SqlException>(() => db.RunSP("NoSuchProcedure"));
 			Assert.Equal(2812, e.Number);
 		}
+		[Fact]
+		public void RunSQLReturnDRRunsInTheCallersTransaction()
+		{
+			db.RunActionQuery("CREATE TABLE Ledger (Entry TEXT)");
+			SqlConnection tempCnn = db.OpenConnection();
+			SqlTransaction tempSqlT = tempCnn.BeginTransaction();
+			new SqlCommand("INSERT INTO Ledger VALUES ('draft')", tempCnn, tempSqlT).ExecuteNonQuery();
+			using (SqlDataReader dr = db.RunSQLReturnDR(ref tempCnn, ref tempSqlT, "SELECT Entry FROM Ledger"))
+			{
+				Assert.True(dr.Read());
+				Assert.Equal("draft", dr.GetString(0));
+			}
+			tempSqlT.Rollback();
+			db.CloseConnection(tempCnn);
+			Assert.Equal(0, db.RunSQLReturnRecordCount("SELECT COUNT(*) FROM Ledger"));
+		}
 	}
 }
