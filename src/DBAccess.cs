@@ -172,12 +172,18 @@ namespace DataAccess
 				// set.
 				param.Direction = System.Data.ParameterDirection.Input;
 			}
-			// Convert.ToInt32 turns a null scalar (no rows) into 0, but throws on a DBNull value
-			// or a value it cannot convert.
-			int result = Convert.ToInt32(tempCmd.ExecuteScalar());
-			tempCmd.Dispose();
-			CloseConnection(tempCnn);
-			return result;
+			try
+			{
+				// Convert.ToInt32 turns a null scalar (no rows) into 0, but throws on a DBNull value
+				// or a value it cannot convert.
+				int result = Convert.ToInt32(tempCmd.ExecuteScalar());
+				return result;
+			}
+			finally
+			{
+				tempCmd.Dispose();
+				CloseConnection(tempCnn);
+			}
 		}
 			
 		
@@ -199,15 +205,21 @@ namespace DataAccess
 			param = tempCmd.Parameters.Add(new SqlParameter(strOutColumnName,SqlDbType.Int));
 			param.Direction = System.Data.ParameterDirection.Output;
 		
-			// The scalar result is read but not returned. Only the output value is returned, and
-			// it can be read once execution has finished.
-			int result = Convert.ToInt32(tempCmd.ExecuteScalar());
-			// If the procedure leaves the output as NULL, the value is DBNull and Convert.ToInt32
-			// throws.
-			int outValue = Convert.ToInt32(tempCmd.Parameters[strOutColumnName].Value);
-			tempCmd.Dispose();
-			CloseConnection(tempCnn);
-			return outValue;
+			try
+			{
+				// The scalar result is read but not returned. Only the output value is returned, and
+				// it can be read once execution has finished.
+				int result = Convert.ToInt32(tempCmd.ExecuteScalar());
+				// If the procedure leaves the output as NULL, the value is DBNull and Convert.ToInt32
+				// throws.
+				int outValue = Convert.ToInt32(tempCmd.Parameters[strOutColumnName].Value);
+				return outValue;
+			}
+			finally
+			{
+				tempCmd.Dispose();
+				CloseConnection(tempCnn);
+			}
 		}
 
 		/// <summary>
@@ -263,6 +275,7 @@ namespace DataAccess
 					tempDataReader.Close();
 				}
 				tempDataReader = null; 
+				CloseConnection(tempCnn);
 				throw e; // Forwarding it to calling code
 			}	
 			finally
@@ -293,6 +306,7 @@ namespace DataAccess
 					tempDataReader.Close();
 				}
 				tempDataReader = null; 
+				CloseConnection(tempCnn);
 				throw e; // Forwarding it to calling code
 			}	
 			finally
@@ -390,9 +404,15 @@ namespace DataAccess
 			SqlCommand tempCmd = new SqlCommand(strSP,tempCnn);
 			tempCmd.CommandType = CommandType.StoredProcedure;
 			tempCmd.CommandTimeout = 8000;
-			tempCmd.ExecuteNonQuery();
-			tempCmd.Dispose();
-			CloseConnection(tempCnn);
+			try
+			{
+				tempCmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				tempCmd.Dispose();
+				CloseConnection(tempCnn);
+			}
 		}
 
 		public void RunSP(string strSP, params SqlParameter[] commandParameters)
@@ -443,6 +463,7 @@ namespace DataAccess
 				{	
 					dr.Close();
 				}
+				CloseConnection(tempCnn);
 				throw e; // Forwarding it to calling code
 			}	
 			finally
@@ -480,9 +501,15 @@ namespace DataAccess
 			SqlConnection tempCnn = OpenConnection();
 			SqlCommand tempCmd = new SqlCommand(strSQL,tempCnn);
 			tempCmd.CommandTimeout = 8000;
-			tempCmd.ExecuteNonQuery();
-			tempCmd.Dispose();
-			CloseConnection(tempCnn);
+			try
+			{
+				tempCmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				tempCmd.Dispose();
+				CloseConnection(tempCnn);
+			}
 		}
 
 	}

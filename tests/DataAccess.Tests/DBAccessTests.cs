@@ -160,6 +160,23 @@ namespace DataAccess.Tests
 			SqlException e = Assert.Throws<SqlException>(() => db.RunSP("NoSuchProcedure"));
 			Assert.Equal(2812, e.Number);
 		}
+
+		[Fact]
+		public void FailedCallsReleaseTheirConnection()
+		{
+			db.ConnectionString += "Max Pool Size=1;Connect Timeout=2;";
+			db.RunActionQuery("CREATE PROCEDURE NoOutput @Id INT OUTPUT AS SELECT 1");
+			// SqlClient closes a CloseConnection reader's connection on a server error itself, not on an
+			// error of its own before sending.
+			Action[] calls = { () => db.RunSPReturnDR(""), () => db.RunSPReturnDR("NoOutput", new SqlParameter("@Id", SqlDbType.Int) { Value = "x" }),
+				() => db.RunSQLReturnDR(""), () => db.RunSPReturnInteger("NoSuchProcedure"), () => db.RunSPReturnValue("NoOutput", "@Id"),
+				() => db.RunSP("NoSuchProcedure"), () => db.RunSQL("SELECT * FROM Missing") };
+			foreach (Action call in calls)
+			{
+				Assert.ThrowsAny<Exception>(call);
+				Assert.Equal(1, db.RunSQLReturnRecordCount("SELECT 1"));
+			}
+		}
 		[Fact]
 		public void RunSQLReturnDRRunsInTheCallersTransaction()
 		{
