@@ -176,8 +176,7 @@ namespace DataAccess
 			{
 				// Convert.ToInt32 turns a null scalar (no rows) into 0, but throws on a DBNull value
 				// or a value it cannot convert.
-				int result = Convert.ToInt32(tempCmd.ExecuteScalar());
-				return result;
+				return Convert.ToInt32(tempCmd.ExecuteScalar());
 			}
 			finally
 			{
@@ -212,8 +211,7 @@ namespace DataAccess
 				int result = Convert.ToInt32(tempCmd.ExecuteScalar());
 				// If the procedure leaves the output as NULL, the value is DBNull and Convert.ToInt32
 				// throws.
-				int outValue = Convert.ToInt32(tempCmd.Parameters[strOutColumnName].Value);
-				return outValue;
+				return Convert.ToInt32(tempCmd.Parameters[strOutColumnName].Value);
 			}
 			finally
 			{
